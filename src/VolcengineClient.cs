@@ -41,11 +41,9 @@ public class VolcengineClient
         var headers = VolcSignerV4.Sign(Region, Service, Host, HttpMethod.Post, path, queryString, contentType, bodyBytes);
 
         using var request = new HttpRequestMessage(HttpMethod.Post, url);
-        if (bodyBytes.Length > 0)
-        {
-            request.Content = new ByteArrayContent(bodyBytes);
-            request.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(contentType);
-        }
+        // Content is set even for an empty body, so that the signed Content-Type is sent.
+        request.Content = new ByteArrayContent(bodyBytes);
+        request.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(contentType);
 
         foreach (var h in headers)
         {

@@ -39,6 +39,8 @@ public class VolcengineClientTests
         var reply = await Client.PostAsync("/raw", "Version=2024-01-01&&Action=Upload&Tag=b&Tag=a&Flag&Name=a b", "text/plain; charset=utf-8", body);
 
         Assert.Equal("raw 字节", reply);
+        // A query-only call has no body, yet its signed Content-Type must still be sent.
+        Assert.Equal("", await Client.PostAsync("/raw", "Action=List", "text/plain", []));
     }
 
     [Fact]
