@@ -6,8 +6,8 @@ internal sealed class ConfigEnvironment
 {
     private ConfigEnvironment()
     {
-        var s = AppSettings.Configuration.GetSection("Encrypt").Value.FromObject();
-        var aesHelper = new AesHelper(s);
+        var encryptKey = AppSettings.Configuration.GetSection("Encrypt").Value.FromObject();
+        var aesHelper = new AesHelper(encryptKey);
         var configSection = AppSettings.Configuration.GetSection("GarsaNex.Util.Volcengine");
         AccessKeyId = configSection.GetSection("AccessKeyId").Value.FromObject();
         AccessKeySecret = aesHelper.Decrypt(configSection.GetSection("AccessKeySecret").Value.FromObject());
