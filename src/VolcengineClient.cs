@@ -129,8 +129,8 @@ public class VolcengineClient
                 if (line.Length == 0 || line.StartsWith(':')) continue;
                 if (!line.StartsWith("data:", StringComparison.Ordinal)) continue;
 
-                // Drops the 5-character "data:" prefix and any leading spaces, e.g. "data:
-                // {"a":1}" gives {"a":1}.
+                // Drops the 5-character "data:" prefix and any leading spaces,
+                // e.g. "data: {"a":1}" gives {"a":1}.
                 var data = line[5..].TrimStart();
                 if (data.Length == 0) continue;
                 // The end marker stops the loop without being yielded.
